@@ -1,0 +1,101 @@
+using System;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using v8sharp.Interop;
+
+namespace v8sharp
+{
+	internal partial class V8RegisteredType : IDisposable
+	{
+		private Type type;
+
+		private unsafe V8ObjectTemplate* objectTemplate;
+		private unsafe V8ObjectTemplate* rootTemplate;
+		private unsafe V8InstanceList* instances;
+		private unsafe V8MethodList* methodList;
+
+		/// <summary>
+		/// The lists are created before CreateObjectTemplate, which receives this instance. The
+		/// rootTemplate field is set only afterwards, so that call must use its parameter.
+		/// </summary>
+		public unsafe V8RegisteredType(Type type, V8ObjectTemplate* rootTemplate)
+		{
+			this.instances = V8Interop.V8CreateInstanceList();
+			this.methodList = V8Interop.V8CreateMethodList();
+			this.type = type;
+			this.objectTemplate = CreateObjectTemplate(this, rootTemplate);
+			this.rootTemplate = rootTemplate;
+		}
+
+		~V8RegisteredType()
+		{
+			this.Dispose(false);
+		}
+
+		internal Type Type
+		{
+			get { return this.type; }
+		}
+
+		internal unsafe V8ObjectTemplate* GetInternal()
+		{
+			return this.objectTemplate;
+		}
+
+		/// <summary>
+		/// Each pointer is nulled after release, so a second call does nothing. A class id of zero
+		/// is not released.
+		/// </summary>
+		internal virtual unsafe void Destroy()
+		{
+			if (this.objectTemplate != null)
+			{
+				V8ObjectTemplate* internalTemplate = this.objectTemplate;
+				uint id = internalTemplate->classId;
+				if (id != 0)
+				{
+					V8Interop.V8ReleaseId(id);
+				}
+				internalTemplate->handle = 0;
+				V8Interop.V8DeleteObjectTemplate(internalTemplate);
+				this.objectTemplate = null;
+			}
+
+			if (this.instances != null)
+			{
+				V8InstanceList* ilist = this.instances;
+				// Instances are deleted before the list that holds them.
+				V8Interop.V8DeleteAllInstances(ilist);
+				V8Interop.V8DeleteInstanceList(ilist);
+				this.instances = null;
+			}
+
+			if (this.methodList != null)
+			{
+				V8MethodList* methodList = this.methodList;
+				V8Interop.V8DeleteMethodList(methodList);
+				this.methodList = null;
+			}
+		}
+
+		[HandleProcessCorruptedStateExceptions]
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool isDisposing)
+		{
+			// Both branches destroy, so the finalizer also frees native memory.
+			if (isDisposing)
+			{
+				this.Destroy();
+			}
+			else
+			{
+				this.Destroy();
+			}
+		}
+
+		public void Dispose()
+		{
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+}
