@@ -17,6 +17,14 @@ namespace v8sharp
 		private unsafe V8HandleScope* handleScope;
 		private List<V8RegisteredType> registeredTypes;
 
+		public unsafe V8EngineImpl()
+		{
+			this.registeredTypes = new List<V8RegisteredType>();
+			this.handleScope = V8Interop.V8CreateHandleScope();
+			V8Interop.V8EnterHandleScope(this.handleScope);
+			this.objectTemplate = V8Interop.V8CreateRootTemplate();
+		}
+
 		public sealed override void Register(Assembly assembly, string nameSpace)
 		{
 			Predicate<Type> filter = new NamespaceFilter(nameSpace).Include;
@@ -102,6 +110,24 @@ namespace v8sharp
 			return this.Execute(compiledScript);
 		}
 
+		public sealed override unsafe V8Script Compile(string script)
+		{
+			return new V8ScriptImpl(script, this.objectTemplate);
+		}
+
+		/// <summary>
+		/// A script that did not compile throws its first exception.
+		/// </summary>
+		public sealed override unsafe object Execute(V8Script script)
+		{
+			V8ScriptImpl compiled = (V8ScriptImpl)script;
+			if (compiled.HasExceptions)
+			{
+				ExceptionDispatchInfo.Capture(compiled.Exceptions[0]).Throw();
+			}
+			return V8Interop.V8RunScript(this.objectTemplate, compiled.GetInternal());
+		}
+
 		/// <summary>
 		/// Lookup is a linear scan on exact Type equality. Registering the same type again returns
 		/// the existing entry, while a derived type gets its own. Every entry shares the engine's
@@ -179,11 +205,15 @@ namespace v8sharp
 		}
 
 		/// <summary>
-		/// Templates are deleted before the handle scope is exited. Each pointer is nulled, so
-		/// repeated calls do nothing.
+		/// The registered types are disposed first. Templates are deleted before the handle scope is
+		/// exited. Each pointer is nulled, so repeated calls do nothing.
 		/// </summary>
 		private unsafe void Destroy()
 		{
+			foreach (V8RegisteredType registered in this.registeredTypes)
+			{
+				registered.Dispose();
+			}
 			if (this.objectTemplate != null)
 			{
 				V8ObjectTemplate* template = this.objectTemplate;

@@ -43,6 +43,27 @@ namespace v8sharp
 		}
 
 		/// <summary>
+		/// The type's template borrows the engine of the root template, on which the type is exposed
+		/// under its name.
+		/// </summary>
+		private static unsafe V8ObjectTemplate* CreateObjectTemplate(V8RegisteredType registered, V8ObjectTemplate* rootTemplate)
+		{
+			V8ObjectTemplate* template = V8Interop.V8CreateObjectTemplate(rootTemplate->handle);
+			template->classId = V8Interop.V8CreateId(registered);
+			V8Interop.V8SetType(rootTemplate, registered.type.Name, registered.type);
+			return template;
+		}
+
+		/// <summary>
+		/// Exposes the instance as the global name, restricted to the members of this type.
+		/// </summary>
+		internal unsafe void Register(string name, object instance)
+		{
+			V8Interop.V8AddInstance(this.instances, instance);
+			V8Interop.V8SetInstance(this.rootTemplate, name, instance, this.type);
+		}
+
+		/// <summary>
 		/// Each pointer is nulled after release, so a second call does nothing. A class id of zero
 		/// is not released.
 		/// </summary>

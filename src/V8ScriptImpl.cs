@@ -17,6 +17,22 @@ namespace v8sharp
 		private IList<Exception> exceptions;
 		private unsafe V8ScriptWrapper* compiledScript;
 
+		/// <summary>
+		/// A compile error is kept in the exceptions, not thrown.
+		/// </summary>
+		public unsafe V8ScriptImpl(string scriptText, V8ObjectTemplate* rootTemplate)
+		{
+			this.scriptText = scriptText;
+			try
+			{
+				this.compiledScript = V8Interop.V8CompileScript(rootTemplate, scriptText);
+			}
+			catch (Exception e)
+			{
+				this.exceptions = new List<Exception> { e };
+			}
+		}
+
 		public override string ScriptText
 		{
 			get { return this.scriptText; }
@@ -35,6 +51,11 @@ namespace v8sharp
 		public override IList<Exception> Exceptions
 		{
 			get { return this.exceptions; }
+		}
+
+		internal unsafe V8ScriptWrapper* GetInternal()
+		{
+			return this.compiledScript;
 		}
 
 		/// <summary>
