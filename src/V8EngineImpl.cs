@@ -27,8 +27,7 @@ namespace v8sharp
 
 		public sealed override void Register(Assembly assembly, string nameSpace)
 		{
-			Predicate<Type> filter = new NamespaceFilter(nameSpace).Include;
-			this.Register(assembly, filter);
+			this.Register(assembly, new NamespaceFilter(nameSpace).Include);
 		}
 
 		public sealed override void Register(Assembly assembly, Predicate<Type> typeFilter)
@@ -106,8 +105,7 @@ namespace v8sharp
 
 		public sealed override object Execute(string script)
 		{
-			V8Script compiledScript = this.Compile(script);
-			return this.Execute(compiledScript);
+			return this.Execute(this.Compile(script));
 		}
 
 		public sealed override unsafe V8Script Compile(string script)
@@ -145,9 +143,8 @@ namespace v8sharp
 			}
 
 			V8RegisteredType registered = null;
-			int i = 0;
 			int size = this.registeredTypes.Count;
-			for ( ; i < size; i++)
+			for (int i = 0; i < size; i++)
 			{
 				registered = this.registeredTypes[i];
 				if (registered.Type == type)
@@ -184,9 +181,8 @@ namespace v8sharp
 			}
 
 			V8RegisteredType registered = null;
-			int i = 0;
 			int size = this.registeredTypes.Count;
-			for ( ; i < size; i++)
+			for (int i = 0; i < size; i++)
 			{
 				registered = this.registeredTypes[i];
 				if (registered.Type == type)
@@ -216,16 +212,14 @@ namespace v8sharp
 			}
 			if (this.objectTemplate != null)
 			{
-				V8ObjectTemplate* template = this.objectTemplate;
-				V8Interop.V8DeleteRootTemplate(template);
-				V8Interop.V8DeleteObjectTemplate(template);
+				V8Interop.V8DeleteRootTemplate(this.objectTemplate);
+				V8Interop.V8DeleteObjectTemplate(this.objectTemplate);
 				this.objectTemplate = null;
 			}
 			if (this.handleScope != null)
 			{
-				V8HandleScope* scope = this.handleScope;
-				V8Interop.V8ExitHandleScope(scope);
-				V8Interop.V8DeleteHandleScope(scope);
+				V8Interop.V8ExitHandleScope(this.handleScope);
+				V8Interop.V8DeleteHandleScope(this.handleScope);
 				this.handleScope = null;
 			}
 		}

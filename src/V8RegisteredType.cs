@@ -71,30 +71,27 @@ namespace v8sharp
 		{
 			if (this.objectTemplate != null)
 			{
-				V8ObjectTemplate* internalTemplate = this.objectTemplate;
-				uint id = internalTemplate->classId;
+				uint id = this.objectTemplate->classId;
 				if (id != 0)
 				{
 					V8Interop.V8ReleaseId(id);
 				}
-				internalTemplate->handle = 0;
-				V8Interop.V8DeleteObjectTemplate(internalTemplate);
+				this.objectTemplate->handle = 0;
+				V8Interop.V8DeleteObjectTemplate(this.objectTemplate);
 				this.objectTemplate = null;
 			}
 
 			if (this.instances != null)
 			{
-				V8InstanceList* ilist = this.instances;
 				// Instances are deleted before the list that holds them.
-				V8Interop.V8DeleteAllInstances(ilist);
-				V8Interop.V8DeleteInstanceList(ilist);
+				V8Interop.V8DeleteAllInstances(this.instances);
+				V8Interop.V8DeleteInstanceList(this.instances);
 				this.instances = null;
 			}
 
 			if (this.methodList != null)
 			{
-				V8MethodList* methodList = this.methodList;
-				V8Interop.V8DeleteMethodList(methodList);
+				V8Interop.V8DeleteMethodList(this.methodList);
 				this.methodList = null;
 			}
 		}

@@ -43,8 +43,7 @@ namespace v8sharp
 			get
 			{
 				// A null list counts as no exceptions.
-				var count = this.exceptions as ICollection<Exception>;
-				return count != null && count.Count > 0;
+				return this.exceptions != null && this.exceptions.Count > 0;
 			}
 		}
 
@@ -66,13 +65,12 @@ namespace v8sharp
 		{
 			if (this.compiledScript != null)
 			{
-				V8ScriptWrapper* wrapper = this.compiledScript;
-				uint id = wrapper->id;
+				uint id = this.compiledScript->id;
 				if (id != 0)
 				{
 					V8Interop.V8ReleaseId(id);
 				}
-				V8Interop.V8DeleteCompiledScript(wrapper);
+				V8Interop.V8DeleteCompiledScript(this.compiledScript);
 				this.compiledScript = null;
 			}
 		}
