@@ -28,7 +28,6 @@ namespace v8sharp.Interop
 
 	internal struct V8MethodList
 	{
-		public int count;
 	}
 
 	internal struct V8ScriptWrapper
